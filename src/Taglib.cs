@@ -149,18 +149,18 @@ namespace imgtgr
                 return true;
             }
 
+            List<string> filelist = new List<string>();
             if (generatelist)
             {
-                if (lst.Count < 2)
+                if (lst.Count < (inlist ? 1 : 2))
                 {
                     Console.WriteLine("Invalid number of parameters");
                     return false;
                 }
                 string root = lst[0];
-                lst.RemoveAt(0);
-                string filename = lst[0];
-                lst.RemoveAt(0);
-                if (root == null || root == string.Empty || filename == null || filename == string.Empty)
+                //-lg writes no list file and leaves its arguments in place, the outpath second as with -l
+                string filename = inlist ? string.Empty : lst[1];
+                if (root == null || root == string.Empty || (!inlist && (filename == null || filename == string.Empty)))
                 {
                     Console.WriteLine("Invalid number of parameters");
                 }
@@ -178,14 +178,14 @@ namespace imgtgr
                             var fileEntries = Directory.GetFiles(root, "*.*", SearchOption.AllDirectories)
                                 .Where(x => extensions.Any(e => x.EndsWith(e)));
 
-                            using (StreamWriter extra = new StreamWriter(File.OpenWrite(appPath + "\\" + filename),
+                            using (StreamWriter extra = inlist ? null : new StreamWriter(File.Create(appPath + "\\" + filename),
                                 Encoding.Unicode))
                             {
                                 foreach (string fileName in fileEntries)
                                 {
                                     if (inlist) //if we are also in list mode then append file to running list
                                     {
-                                        lst.Add(fileName);
+                                        filelist.Add(fileName);
                                     }
                                     else //otherwise write to a file
                                     {
@@ -206,7 +206,6 @@ namespace imgtgr
                 }
             }
 
-            List<string> filelist = new List<string>();
             if (inlist)
             {
                 string fullpath = appPath + "\\" + lst[0];
@@ -716,7 +715,7 @@ namespace imgtgr
         private static string ExeExifTool(string args)
         {
             var processstart = new ProcessStartInfo();
-            processstart.FileName = ToQuoted(exifPath);
+            processstart.FileName = exifPath;
             processstart.Arguments = args;
             processstart.UseShellExecute = false;
             processstart.RedirectStandardOutput = true;
