@@ -83,7 +83,7 @@ namespace hosts
                 {
                     continue;
                 }
-                string data = Regex.Replace(part.Substring(head.Index + head.Length), "\r?\n$", "");
+                string data = Regex.Replace(part.Substring(head.Index + head.Length), "\r?\n\\z", "");
                 string name = Guid.NewGuid().ToString("N").Substring(0, 8) + ".jpg";
                 files[name] = bytes.GetBytes(data);
                 return "{\"success\":true,\"files\":[{\"url\":\"" + name + "\"}]}";
