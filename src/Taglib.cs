@@ -176,7 +176,7 @@ namespace imgtgr
                         {
                             //search through directory tree and enumerate everything image file with additional extensions
                             var fileEntries = Directory.GetFiles(root, "*.*", SearchOption.AllDirectories)
-                                .Where(x => extensions.Any(e => x.EndsWith(e)));
+                                .Where(x => extensions.Any(e => x.EndsWith(e, StringComparison.OrdinalIgnoreCase)));
 
                             using (StreamWriter extra = inlist ? null : new StreamWriter(File.Create(appPath + "\\" + filename),
                                 Encoding.Unicode))
@@ -266,7 +266,13 @@ namespace imgtgr
                         //only move if we actually added something
                         if (outdir != string.Empty)
                         {
-                            File.Move(path, outdir + "/" + Path.GetFileName(path));
+                            //a file of the same name already there: number the copy as -m does
+                            string newfilename = outdir + "/" + Path.GetFileName(path);
+                            for (int copynumber = 1; File.Exists(newfilename); copynumber++)
+                            {
+                                newfilename = string.Format("{0}/{1}({2}){3}", outdir, Path.GetFileNameWithoutExtension(path), copynumber, Path.GetExtension(path));
+                            }
+                            File.Move(path, newfilename);
                         }
                         break;
                 }
@@ -494,7 +500,7 @@ namespace imgtgr
             ms.Dispose();
 
             //close stream
-            byte[] trailer = Encoding.ASCII.GetBytes(Environment.NewLine + "--" + boundary);
+            byte[] trailer = Encoding.ASCII.GetBytes(Environment.NewLine + "--" + boundary + "--");
             rs.Write(trailer, 0, trailer.Length);
             rs.Close();
 
@@ -537,9 +543,9 @@ namespace imgtgr
                 return null;
             }
 
-            JObject results = JObject.Parse(jsonstr);
             try
             {
+                JObject results = JObject.Parse(jsonstr);
                 if (results["success"].Value<bool>())
                 {
                     return "http://a.pomf.se/" + results["files"][0]["url"];

@@ -192,11 +192,12 @@ namespace imgtgr.Tests
             Picture(dir + "/black.png", 0);
             File.WriteAllBytes(dir + "/empty.png", new byte[0]);
             WriteList("l.txt", dir + "/cat.png", dir + "/black.png", dir + "/empty.png", dir + "/missing.png");
-            Directory.CreateDirectory(dir + "/out");
+            Picture(dir + "/out/cat.png", 0);
 
             string output = Imgtgr("-l", "l.txt", dir + "/out");
 
-            Assert.Equal("Cat, big_ears, furry, animal", Keywords(dir + "/out/cat.png"));
+            Assert.Equal("Cat, big_ears, furry, animal", Keywords(dir + "/out/cat(1).png"));
+            Assert.Equal("", Keywords(dir + "/out/cat.png"));
             Assert.Equal("", Keywords(dir + "/black.png"));
             Assert.False(File.Exists(dir + "/empty.png"));
             Assert.Contains("Could not find: " + dir + "/missing.png", output);
