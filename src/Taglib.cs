@@ -494,7 +494,7 @@ namespace imgtgr
             Stream rs = wr.GetRequestStream();
 
             //request boundary
-            GetContent2(ref rs, boundary, ref ms, true);
+            WriteFormContent(ref rs, boundary, ref ms, true);
 
             //Dispose the memory stream
             ms.Dispose();
@@ -566,13 +566,12 @@ namespace imgtgr
         /// <param name="boundary">boundary value used for encapsulation</param>
         /// <param name="ms">image data to be uploaded</param>
         /// <param name="firstEntry">adds the id field before the file</param>
-        private static void GetContent2(ref Stream requeststream, string boundary, ref MemoryStream ms, bool firstEntry)
+        private static void WriteFormContent(ref Stream requeststream, string boundary, ref MemoryStream ms, bool firstEntry)
         {
             string newLine = Environment.NewLine;
-            string footer2 = String.Format("--{0}" + newLine, boundary);
-            string footer = newLine + footer2;
+            string boundaryLine = String.Format("--{0}" + newLine, boundary);
 
-            string commoninfo = footer2 + "Content-Disposition: form-data; name=\"{0}\"";
+            string commoninfo = boundaryLine + "Content-Disposition: form-data; name=\"{0}\"";
             //see postdata for id field
             string datastr = string.Empty;
             if (firstEntry)
