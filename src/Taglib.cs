@@ -45,10 +45,10 @@ namespace imgtgr
                 {
                     using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Update))
                     {
-                        ZipArchiveEntry readmeEntry = archive.GetEntry("{0c7e55b6-6ebc-430a-9676-266c45f3c47f}.pbf");
+                        ZipArchiveEntry pbfEntry = archive.GetEntry("{0c7e55b6-6ebc-430a-9676-266c45f3c47f}.pbf");
                         XmlDocument doc = new XmlDocument();
                         doc.XmlResolver = null;
-                        using (StreamReader reader = new StreamReader(readmeEntry.Open()))
+                        using (StreamReader reader = new StreamReader(pbfEntry.Open()))
                         {
                             doc.Load(reader);
                         }
@@ -58,7 +58,7 @@ namespace imgtgr
                         if (str != newpath)
                         {
                             doc.GetElementsByTagName("param")[1].Attributes[1].Value = newpath;
-                            using (Stream entryStream = readmeEntry.Open())
+                            using (Stream entryStream = pbfEntry.Open())
                             {
                                 //drop the old content so a shorter document leaves nothing behind
                                 entryStream.SetLength(0);
@@ -178,7 +178,7 @@ namespace imgtgr
                             var fileEntries = Directory.GetFiles(root, "*.*", SearchOption.AllDirectories)
                                 .Where(x => extensions.Any(e => x.EndsWith(e, StringComparison.OrdinalIgnoreCase)));
 
-                            using (StreamWriter extra = inlist ? null : new StreamWriter(File.Create(appPath + "\\" + filename),
+                            using (StreamWriter listWriter = inlist ? null : new StreamWriter(File.Create(appPath + "\\" + filename),
                                 Encoding.Unicode))
                             {
                                 foreach (string fileName in fileEntries)
@@ -189,7 +189,7 @@ namespace imgtgr
                                     }
                                     else //otherwise write to a file
                                     {
-                                        extra.WriteLine(fileName);
+                                        listWriter.WriteLine(fileName);
                                     }
                                 }
                             }
@@ -382,7 +382,7 @@ namespace imgtgr
             t.Start();
 
             List<String> currentTags = GetTags(path);
-            int currTagschecksum = currentTags.Count;
+            int currTagsCount = currentTags.Count;
             var lowertags = new List<string>();
             //make a lowercase copy
             foreach (string str in currentTags)
@@ -406,14 +406,14 @@ namespace imgtgr
                     currentTags.Add(tag);
                 }
             }
-            if (currentTags.Count != currTagschecksum)
+            if (currentTags.Count != currTagsCount)
             {
                 SetTags(path, ref currentTags, false);
                 numsuccess++;
             }
 
             DebugOutput(
-                String.Format("Before {0} Retrieved {1} Current {2}", currTagschecksum, retrievedtags.Count,
+                String.Format("Before {0} Retrieved {1} Current {2}", currTagsCount, retrievedtags.Count,
                     currentTags.Count), output);
 
             return retrievedtags.Count;
@@ -434,16 +434,16 @@ namespace imgtgr
             using (Image img = Image.FromFile(path))
             {
                 int width = 150;
-                int heigth = 150;
+                int height = 150;
                 if (img.Width >= img.Height)
                 {
-                    heigth = (int) Math.Ceiling((150f*((float) img.Height/(float) img.Width)));
+                    height = (int) Math.Ceiling((150f*((float) img.Height/(float) img.Width)));
                 }
                 else
                 {
                     width = (int) Math.Ceiling((150f*((float) img.Width/(float) img.Height)));
                 }
-                using (var newImage = new Bitmap(width, heigth))
+                using (var newImage = new Bitmap(width, height))
                 {
                     newImage.SetResolution(img.HorizontalResolution, img.VerticalResolution);
                     using (Graphics gr = Graphics.FromImage(newImage))
@@ -451,7 +451,7 @@ namespace imgtgr
                         gr.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                         gr.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         gr.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                        gr.DrawImage(img, 0, 0, width, heigth);
+                        gr.DrawImage(img, 0, 0, width, height);
                         gr.Dispose();
                         img.Dispose();
                     }
