@@ -7,8 +7,7 @@ namespace imgtgr
         [STAThread]
         static void Main(string[] args)
         {
-            int n = args.Length;
-            if (n == 0)
+            if (args.Length == 0)
             {
                 Console.WriteLine("usage: imgtgr.exe [flags] {...} [filepath] [filepath] {...}");
                 Console.WriteLine("flags:");

@@ -91,7 +91,7 @@ namespace imgtgr
                 return;
             }
             int count = 0;
-            for (int i = 0; i < list.Count(); i++)
+            for (int i = 0; i < list.Length; i++)
             {
                 if (HasTags(list[i]))
                 {
@@ -133,7 +133,7 @@ namespace imgtgr
 
             if (filemove)
             {
-                if (lst.Count() > 1 && lst[0] != string.Empty && lst[1] != string.Empty)
+                if (lst.Count > 1 && lst[0] != string.Empty && lst[1] != string.Empty)
                 {
                     MoveTagged(lst[0], lst[1]);
                 }
@@ -437,11 +437,11 @@ namespace imgtgr
                 int height = 150;
                 if (img.Width >= img.Height)
                 {
-                    height = (int) Math.Ceiling((150f*((float) img.Height/(float) img.Width)));
+                    height = (int) Math.Ceiling((150f*((float) img.Height/img.Width)));
                 }
                 else
                 {
-                    width = (int) Math.Ceiling((150f*((float) img.Width/(float) img.Height)));
+                    width = (int) Math.Ceiling((150f*((float) img.Width/img.Height)));
                 }
                 using (var newImage = new Bitmap(width, height))
                 {
@@ -526,10 +526,9 @@ namespace imgtgr
                         Stream strm = resp.GetResponseStream();
                         if (strm != null)
                         {
-                            using (var reader = new StreamReader(resp.GetResponseStream()))
+                            using (var reader = new StreamReader(strm))
                             {
-                                String str2 = reader.ReadToEnd();
-                                DebugOutput(str2, output);
+                                DebugOutput(reader.ReadToEnd(), output);
                                 Console.Write(exc);
                             }
                         }
@@ -644,11 +643,7 @@ namespace imgtgr
                     return null;
                 }
             }
-            if (retStr != null)
-            {
-                return retStr;
-            }
-            return null;
+            return retStr;
         }
 
         /// <summary>
@@ -659,7 +654,7 @@ namespace imgtgr
         private static bool HasTags(string path)
         {
             string retstr = ExeExifTool("-keywords " + ToQuoted(path));
-            return retstr == string.Empty ? false : true;
+            return retstr != string.Empty;
         }
 
         /// <summary>
